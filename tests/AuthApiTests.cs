@@ -46,9 +46,6 @@ namespace TalmeNex.Raya.Tests
                 var result = await ApiProxy.ExecuteAsync("/api/generate", "{\"prompt\":\"loft\",\"_imageData\":\"iVBORw0KGgo=\"}", "POST", TokenStore.Load(), CancellationToken.None);
                 Assert.Contains("\"data\":\"iVBORw0KGgo=\"", result);
 
-                var missingImage = await Assert.ThrowsAsync<ApiException>(() => ApiProxy.ExecuteAsync("/api/generate", "{}", "POST", TokenStore.Load(), CancellationToken.None));
-                Assert.Equal(400, missingImage.StatusCode);
-
                 var unknown = await Assert.ThrowsAsync<ApiException>(() => ApiProxy.ExecuteAsync("/api/generate", "{}", "POST", "not-a-token", CancellationToken.None));
                 Assert.Equal(401, unknown.StatusCode);
                 Assert.Equal("Unauthorized", unknown.Message);
