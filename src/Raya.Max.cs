@@ -195,35 +195,35 @@ namespace TalmeNex.Raya.Max
             {
                 case "pl":
                     main = "Dostępna nowa wersja wtyczki Raya: " + info.Version;
-                    content = "Masz wersję 1.0.6.";
+                    content = "Masz wersję " + RayaVersion.Value + ".";
                     btnDownload = "Pobierz nową wersję";
                     btnLater = "Przypomnij później";
                     btnSkip = "Pomiń tę wersję";
                     break;
                 case "es":
                     main = "Hay una nueva versión del complemento Raya: " + info.Version;
-                    content = "Tienes la versión 1.0.6.";
+                    content = "Tienes la versión " + RayaVersion.Value + ".";
                     btnDownload = "Descargar la nueva versión";
                     btnLater = "Recordar más tarde";
                     btnSkip = "Omitir esta versión";
                     break;
                 case "it":
                     main = "È disponibile una nuova versione del plugin Raya: " + info.Version;
-                    content = "Hai la versione 1.0.6.";
+                    content = "Hai la versione " + RayaVersion.Value + ".";
                     btnDownload = "Scarica la nuova versione";
                     btnLater = "Ricordamelo più tardi";
                     btnSkip = "Salta questa versione";
                     break;
                 case "de":
                     main = "Eine neue Version des Raya-Plugins ist verfügbar: " + info.Version;
-                    content = "Du hast Version 1.0.6.";
+                    content = "Du hast Version " + RayaVersion.Value + ".";
                     btnDownload = "Neue Version herunterladen";
                     btnLater = "Später erinnern";
                     btnSkip = "Diese Version überspringen";
                     break;
                 default:
                     main = "A new version of the Raya plugin is available: " + info.Version;
-                    content = "You have version 1.0.6.";
+                    content = "You have version " + RayaVersion.Value + ".";
                     btnDownload = "Download the new version";
                     btnLater = "Remind me later";
                     btnSkip = "Skip this version";
