@@ -56,10 +56,10 @@ namespace TalmeNex.Raya.Max
             _dispatcherHooked = true;
             try
             {
-                Dispatcher.CurrentDispatcher.UnhandledException += (s, ex) =>
+                Dispatcher.CurrentDispatcher.UnhandledException += (s, e) =>
                 {
-                    RayaLog.Write("Dispatcher.UnhandledException", ex.Exception);
-                    ex.Handled = true;
+                    RayaLog.Write("Dispatcher.UnhandledException", e.Exception);
+                    e.Handled = true;
                     try
                     {
                         MessageBox.Show(
