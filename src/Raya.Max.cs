@@ -12,7 +12,7 @@ using TalmeNex.Raya.Core.Auth;
 namespace TalmeNex.Raya.Max
 {
     /// <summary>
-    /// Entry point of the 3ds Max plugin; 3ds Max calls <see cref="OpenPanel"/> when that command is fired.
+    /// Entry point of the 3ds Max plugin; 3ds Max calls <see cref="OpenPanel"/> when its command is fired.
     /// </summary>
     public static class RayaEntry
     {

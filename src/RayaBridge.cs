@@ -19,7 +19,7 @@ namespace TalmeNex.Raya.Max
     /// </summary>
     internal sealed class RayaBridge : IDisposable
     {
-        // Covers fire-and-forget bridge tasks that have overlived their dialog.
+        // Covers fire-and-forget bridge tasks that have outlived their dialog.
         // Cancelled in Dispose; the cancel is swallowed where requests are made.
         private readonly CancellationTokenSource _lifetime = new CancellationTokenSource();
         private readonly CoreWebView2 _core;
@@ -47,7 +47,7 @@ namespace TalmeNex.Raya.Max
 
         public async Task AttachAsync()
         {
-            // Inject the JS text function window.sketchup.method(...) before the page runs.
+            // Inject the JS bridge window.sketchup.method(...) before the page runs.
             await _core.AddScriptToExecuteOnDocumentCreatedAsync(@"(function(){
   function post(type, payload){
     try { window.chrome.webview.postMessage({ type: type, payload: payload || {} }); } catch (e) {}
